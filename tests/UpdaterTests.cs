@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace SelsaRen.Components.Updater.Tests
@@ -36,11 +35,16 @@ namespace SelsaRen.Components.Updater.Tests
 			File.WriteAllText(Path.Combine(_updateDir,"sub","b.txt"),"b");
 		}
 
+		private static Process RunToExit(string fileName,string arguments)
+		{
+			Process p=Process.Start(new ProcessStartInfo(fileName,arguments){UseShellExecute=false});
+			p.WaitForExit();
+			return p;
+		}
+
 		private static int ExitedPid()
 		{
-			Process p=Process.Start(new ProcessStartInfo("true"){UseShellExecute=false});
-			p.WaitForExit();
-			return p.Id;
+			return RunToExit("true","").Id;
 		}
 
 		// Runs the updater, answering its message boxes with Return, and gives its exit code.
@@ -56,7 +60,7 @@ namespace SelsaRen.Components.Updater.Tests
 				while(!p.WaitForExit(300))
 				{
 					Assert.True(DateTime.Now<end,"Updater still running");
-					Process.Start(new ProcessStartInfo("xdotool","search --name Fabrikam key Return"){UseShellExecute=false}).WaitForExit();
+					RunToExit("xdotool","search --name Fabrikam key Return");
 				}
 				return p.ExitCode;
 			}
@@ -86,7 +90,7 @@ namespace SelsaRen.Components.Updater.Tests
 			string marker=Path.Combine(_root,"marker");
 			string script=Path.Combine(_root,"post.sh");
 			File.WriteAllText(script,"#!/bin/sh\ncp \""+Path.Combine(_installDir,"a.txt")+"\" \""+marker+"\"\n");
-			Process.Start(new ProcessStartInfo("chmod","+x \""+script+"\""){UseShellExecute=false}).WaitForExit();
+			RunToExit("chmod","+x \""+script+"\"");
 			Assert.Equal(0,RunUpdater(ExitedPid().ToString(),_installDir,script));
 			Assert.Equal("new",File.ReadAllText(marker));
 		}
