@@ -43,6 +43,7 @@ namespace SelsaRen.Components.Updater
 		
 		protected override void OnLoad(EventArgs e)
 		{
+			int exitCode=0;
 			try
 			{
 				FileInfo fi=new FileInfo(Application.ExecutablePath);
@@ -141,14 +142,14 @@ namespace SelsaRen.Components.Updater
 			catch(Exception ex)
 			{
 				ShowExceptionInfo(ex);
-				Environment.Exit(-1);
+				exitCode=-1;
 			}
 			finally
 			{
 				// Schedules removal of the folder this program runs from.
 				DeleteMyself();
 			}
-			Environment.Exit(0);
+			Environment.Exit(exitCode);
 			base.OnLoad (e);
 		}
 
@@ -181,7 +182,7 @@ namespace SelsaRen.Components.Updater
 			}
 			catch
 			{
-				MessageBox.Show("Update process completed successfully, but can't delete temp files",
+				MessageBox.Show("Can't delete temp files",
 					"Fabrikam appUpdater", MessageBoxButtons.OK,MessageBoxIcon.Warning);
 			}
 		}
