@@ -164,14 +164,14 @@ namespace SelsaRen.Components.Updater
 				
 				string base_dir=path.Substring(0,j)+"\\";
 				string filename="del.bat";
-				string manifestFileName=Application.ExecutablePath;
+				string executablePath=Application.ExecutablePath;
 				// The batch file retries until the executable is gone, because its folder cannot
 				// be removed while this process runs. It is written in the parent folder so it is
 				// not inside the folder it removes, and it deletes itself last.
 				string text="@echo off"+Environment.NewLine;
 				text+=":try"+Environment.NewLine;
 				text+=@"rmdir /S /Q """+path+@""""+Environment.NewLine;
-				text+=@"if exist """+manifestFileName+@""" goto try"+Environment.NewLine;
+				text+=@"if exist """+executablePath+@""" goto try"+Environment.NewLine;
 				text+=@"del """+base_dir+filename+@""""+Environment.NewLine;
 				StreamWriter output=File.CreateText(base_dir+filename);
 				output.Write(text);
