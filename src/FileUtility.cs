@@ -110,23 +110,23 @@ namespace SelsaRen.Components.Updater
 				sourcePath=AppendTerminalBackSlash(sourcePath);
 				destinationPath=AppendTerminalBackSlash(destinationPath);
 				di= new DirectoryInfo(sourcePath);
-				foreach (FileSystemInfo fi in di.GetFileSystemInfos())
+				foreach (FileSystemInfo fsi in di.GetFileSystemInfos())
 				{
-					if (fi.GetType() == typeof(FileInfo))
+					if (fsi.GetType() == typeof(FileInfo))
 					{
 						// The running executable sits in the source folder and is never copied.
-						if (fi.FullName!=Application.ExecutablePath)
+						if (fsi.FullName!=Application.ExecutablePath)
 						{
-							File.Copy(fi.FullName, destinationPath + fi.Name, true);
+							File.Copy(fsi.FullName, destinationPath + fsi.Name, true);
 						}
 					}
 					else 
 					{
-						if (!Directory.Exists(destinationPath + fi.Name))
+						if (!Directory.Exists(destinationPath + fsi.Name))
 						{
-							Directory.CreateDirectory(destinationPath + fi.Name);
+							Directory.CreateDirectory(destinationPath + fsi.Name);
 						}
-						CopyDirRecurse(fi.FullName, destinationPath + fi.Name);
+						CopyDirRecurse(fsi.FullName, destinationPath + fsi.Name);
 					}
 				}
 			}
